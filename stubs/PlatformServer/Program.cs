@@ -72,18 +72,15 @@ static class Program
             Console.WriteLine("stored " + key);
             return Json(new { key, hash = Md5(files[key]) });
         }
-        else
+        var fields = content.ReadAsFormDataAsync().Result;
+        Console.WriteLine("submit " + JsonConvert.SerializeObject(fields.AllKeys.ToDictionary(k => k, k => fields[k])));
+        String why = null;
+        if (fields["md5"] != null)
         {
-            var fields = content.ReadAsFormDataAsync().Result;
-            Console.WriteLine("submit " + JsonConvert.SerializeObject(fields.AllKeys.ToDictionary(k => k, k => fields[k])));
-            if (fields["md5"] == null)
-            {
-                return Json(new { result = true, msg = "提交成功" });
-            }
             files.TryGetValue(JObject.Parse(fields["Content"])["key"].ToString(), out byte[] stored);
-            String why = stored == null ? "文件未上传" : Md5(stored) != fields["md5"] ? "md5不符" : null;
-            return Json(new { result = why == null, msg = why ?? "提交成功" });
+            why = stored == null ? "文件未上传" : Md5(stored) != fields["md5"] ? "md5不符" : null;
         }
+        return Json(new { result = why == null, msg = why ?? "提交成功" });
     }
 
     static String Md5(byte[] bytes)
