@@ -26,7 +26,10 @@ namespace ELDERA.Plugin.SELDEBEX
 string.Format("{0}.{1}", type.Namespace, "ca.bmp")))
                 {
 
-                    img = Image.FromStream(imgStream);
+                    using (Image streamImg = Image.FromStream(imgStream))
+                    {
+                        img = new Bitmap(streamImg);
+                    }
                 }
                 return img;
             }

@@ -67,7 +67,14 @@ namespace ELDERA.Plugin.SELDEBEX
 
             //parse参数
             String run_protocol = UP + "://" + CA.Common.Common.ToBase64String("{\"in_file\":\"" + in_file + "\",\"out_file\":\"" + out_file + "\",\"in_param_file\":\"" + in_param_file + "\",\"out_param_file\":\"" + out_param_file + "\"}");
-            object jk = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(UP).OpenSubKey("Shell").OpenSubKey("open").OpenSubKey("command").GetValue("");
+            object jk = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(UP)?.OpenSubKey("Shell")?.OpenSubKey("open")?.OpenSubKey("command")?.GetValue("");
+            if (jk == null)
+            {
+                label.Text = "解密失败";
+                MessageBox.Show("解密失败：请检查一下是否已安装省公共CA软件并正确操作", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Application.Exit();
+                return;
+            }
             String ca_client_path = jk.ToString();
             ca_client_path = ca_client_path.Replace("\"", "").Replace("%1", "").Trim();
             Process ps = new Process();
@@ -101,18 +108,20 @@ namespace ELDERA.Plugin.SELDEBEX
                 //读取解密结果，然后提交
                 String content = File.ReadAllText(out_file);
 
-                System.Net.WebClient serviceclient = new System.Net.WebClient();
-                System.Collections.Specialized.NameValueCollection nv = new System.Collections.Specialized.NameValueCollection();
-                nv.Add("P", P);
-                nv.Add("caType", this.ELDERA.Id.ToLower());
-                nv.Add("Version", this.ELDERA.Version);
-                nv.Add("Other", CA.Common.Common.GetClientInfo());
-                nv.Add("Content", content);
-                nv.Add("Info", "{}");
-                JObject r = JsonConvert.DeserializeObject(System.Text.Encoding.UTF8.GetString(serviceclient.UploadValues(SubmitUrl, "POST", nv))) as JObject;
-                String msg_r = r["msg"].ToString();
-                Boolean result_r = r["result"].ToObject<Boolean>();
-                MessageBox.Show(msg_r, result_r ? "提示" : "错误", MessageBoxButtons.OK, result_r ? MessageBoxIcon.Information : MessageBoxIcon.Error);
+                using (System.Net.WebClient serviceclient = new System.Net.WebClient())
+                {
+                    System.Collections.Specialized.NameValueCollection nv = new System.Collections.Specialized.NameValueCollection();
+                    nv.Add("P", P);
+                    nv.Add("caType", this.ELDERA.Id.ToLower());
+                    nv.Add("Version", this.ELDERA.Version);
+                    nv.Add("Other", CA.Common.Common.GetClientInfo());
+                    nv.Add("Content", content);
+                    nv.Add("Info", "{}");
+                    JObject r = JsonConvert.DeserializeObject(System.Text.Encoding.UTF8.GetString(serviceclient.UploadValues(SubmitUrl, "POST", nv))) as JObject;
+                    String msg_r = r["msg"].ToString();
+                    Boolean result_r = r["result"].ToObject<Boolean>();
+                    MessageBox.Show(msg_r, result_r ? "提示" : "错误", MessageBoxButtons.OK, result_r ? MessageBoxIcon.Information : MessageBoxIcon.Error);
+                }
             }
 
             Application.Exit();

@@ -25,7 +25,7 @@ namespace ELDERA.Plugin.SELDEBEX.Tests
 
         public StandIns()
         {
-            Process.Start(Exe("CAClient"), "--register").WaitForExit();
+            Register();
             server = Process.Start(new ProcessStartInfo(Exe("PlatformServer"), "8791") { UseShellExecute = false, RedirectStandardOutput = true });
             server.StandardOutput.ReadLine();
             new Thread(() =>
@@ -37,6 +37,8 @@ namespace ELDERA.Plugin.SELDEBEX.Tests
                 }
             }) { IsBackground = true }.Start();
         }
+
+        public static void Register() => Process.Start(Exe("CAClient"), "--register").WaitForExit();
 
         static String Exe(String name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name + ".exe");
 
@@ -124,6 +126,24 @@ namespace ELDERA.Plugin.SELDEBEX.Tests
             var run = Run(() => new ELDERA().Dencry(DencryArg("none", "OTHER")));
             Assert.Equal(new[] { "错误" }, run.Boxes);
             Assert.Equal(0, run.Printed);
+        }
+
+        [Fact]
+        public void WithoutTheCaClientRegisteredEachJobShowsTheErrorAndSendsNothing()
+        {
+            JObject upload = JObject.Parse(Run(() => new ELDERA().Encry(EncryArg("hello"))).Submits.Single()["Content"].ToString());
+            Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree("FJGGFWSIGNUU");
+            try
+            {
+                var encry = Run(() => new ELDERA().Encry(EncryArg("hello")));
+                var dencry = Run(() => new ELDERA().Dencry(DencryArg(upload["key"].ToString(), "FJGGFWSIGNUU")));
+                Assert.Equal(new[] { "错误", "错误" }, encry.Boxes.Concat(dencry.Boxes));
+                Assert.Equal(0, encry.Printed + dencry.Printed);
+            }
+            finally
+            {
+                StandIns.Register();
+            }
         }
 
         [Fact]
