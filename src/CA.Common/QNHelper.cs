@@ -27,17 +27,19 @@ namespace CA.Common
             String result;
             try
             {
-                WebClient client = new WebClient();
-                client.Headers[HttpRequestHeader.UserAgent] = userAgent;
-                String token = JObject.Parse(client.DownloadString(tokenUrl))["uptoken"].ToString();
-                String upload = Upload(token, filePath, key, userAgent, contextId);
-                NameValueCollection nv = new NameValueCollection();
-                foreach (KeyValuePair<string, string> kv in keys)
+                using (WebClient client = new WebClient())
                 {
-                    nv.Add(kv.Key, kv.Value);
+                    client.Headers[HttpRequestHeader.UserAgent] = userAgent;
+                    String token = JObject.Parse(client.DownloadString(tokenUrl))["uptoken"].ToString();
+                    String upload = Upload(token, filePath, key, userAgent, contextId);
+                    NameValueCollection nv = new NameValueCollection();
+                    foreach (KeyValuePair<string, string> kv in keys)
+                    {
+                        nv.Add(kv.Key, kv.Value);
+                    }
+                    nv.Add("Content", upload);
+                    result = Encoding.UTF8.GetString(client.UploadValues(submitUrl, "POST", nv));
                 }
-                nv.Add("Content", upload);
-                result = Encoding.UTF8.GetString(client.UploadValues(submitUrl, "POST", nv));
             }
             catch (Exception ex)
             {
