@@ -95,9 +95,9 @@ namespace ELDERA.Plugin.SELDEBEX
                 keys.Add("P", P);
                 keys.Add("Info", info);
                 QNHelper.UpLoadProgressChanged += upQN_prc;
-                QNHelper.UpLoadCompleted += upQN_completed; ;
+                QNHelper.UpLoadCompleted += upQN_completed;
                 QNHelper.ErrorMsg += ErrorMsg_btnOk_UpQN;
-                String tokenUrl = QNTokenUrl.Replace("$(md5)", md5).Replace("$(MD5)", md5); ;
+                String tokenUrl = QNTokenUrl.Replace("$(md5)", md5).Replace("$(MD5)", md5);
                 QNHelper.ELDERA_Submit(tokenUrl, out_file, "eldera_" + g_str + ".sxdesdata", SubmitUrl, keys, "ELDERA", Guid.NewGuid().ToString());
             }
 
