@@ -67,19 +67,19 @@ namespace ELDERA.Plugin.SELDEBEX
 
             //parse参数
             String run_protocol = UP + "://" + CA.Common.Common.ToBase64String("{\"in_file\":\"" + in_file + "\",\"out_file\":\"" + out_file + "\",\"in_param_file\":\"" + in_param_file + "\",\"out_param_file\":\"" + out_param_file + "\"}");
-            object jk = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(UP)?.OpenSubKey("Shell")?.OpenSubKey("open")?.OpenSubKey("command")?.GetValue("");
-            if (jk == null)
+            object ca_client_command = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(UP)?.OpenSubKey("Shell")?.OpenSubKey("open")?.OpenSubKey("command")?.GetValue("");
+            if (ca_client_command == null)
             {
                 label.Text = "解密失败";
                 MessageBox.Show("解密失败：请检查一下是否已安装省公共CA软件并正确操作", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Application.Exit();
                 return;
             }
-            String ca_client_path = jk.ToString();
+            String ca_client_path = ca_client_command.ToString();
             ca_client_path = ca_client_path.Replace("\"", "").Replace("%1", "").Trim();
             Process ps = new Process();
             ps.StartInfo = new ProcessStartInfo(ca_client_path, run_protocol);
-            bool istrue = ps.Start();
+            bool started = ps.Start();
             ps.WaitForExit();
             File.AppendAllText(ca_temp + "/" + g_str + ".sxdencryurl", ca_client_path);
             File.AppendAllText(ca_temp + "/" + g_str + ".sxdencryurl", "\r\n");
@@ -87,7 +87,7 @@ namespace ELDERA.Plugin.SELDEBEX
             File.AppendAllText(ca_temp + "/" + g_str + ".sxdencryurl", "\r\n");
             File.AppendAllText(ca_temp + "/" + g_str + ".sxdencryurl", ps.ExitCode.ToString());
             File.AppendAllText(ca_temp + "/" + g_str + ".sxdencryurl", "\r\n");
-            File.AppendAllText(ca_temp + "/" + g_str + ".sxdencryurl", istrue.ToString());
+            File.AppendAllText(ca_temp + "/" + g_str + ".sxdencryurl", started.ToString());
             int tryi = 0;
             do
             {

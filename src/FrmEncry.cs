@@ -51,15 +51,15 @@ namespace ELDERA.Plugin.SELDEBEX
             //7.启动插件step1
             //----------------------------启动 加密插件 start--------------------
             String run_protocol = "FJGGFWSIGNUU://" + CA.Common.Common.ToBase64String("{\"in_file\":\"" + in_file + "\",\"out_file\":\"" + out_file + "\",\"in_param_file\":\"" + in_param_file + "\",\"out_param_file\":\"" + out_param_file + "\"}");
-            object jk = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("FJGGFWSIGNUU")?.OpenSubKey("Shell")?.OpenSubKey("open")?.OpenSubKey("command")?.GetValue("");
-            if (jk == null)
+            object ca_client_command = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("FJGGFWSIGNUU")?.OpenSubKey("Shell")?.OpenSubKey("open")?.OpenSubKey("command")?.GetValue("");
+            if (ca_client_command == null)
             {
                 label.Text = "加密失败";
                 MessageBox.Show("加密失败：请检查一下是否已安装省公共CA软件并正确操作", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Application.Exit();
                 return;
             }
-            String ca_client_path = jk.ToString();
+            String ca_client_path = ca_client_command.ToString();
             ca_client_path = ca_client_path.Replace("\"", "").Replace("%1", "").Trim();
             Process p1 = new Process()
             {
