@@ -96,7 +96,7 @@ namespace ELDERA.Plugin.SELDEBEX
                 keys.Add("Info", info);
                 QNHelper.UpLoadProgressChanged += upQN_prc;
                 QNHelper.UpLoadCompleted += upQN_completed;
-                QNHelper.ErrorMsg += ErrorMsg_btnOk_UpQN;
+                QNHelper.ErrorMsg += upQN_error;
                 String tokenUrl = QNTokenUrl.Replace("$(md5)", md5).Replace("$(MD5)", md5);
                 QNHelper.ELDERA_Submit(tokenUrl, out_file, "eldera_" + g_str + ".sxdesdata", SubmitUrl, keys, "ELDERA", Guid.NewGuid().ToString());
             }
@@ -125,11 +125,11 @@ namespace ELDERA.Plugin.SELDEBEX
             MessageBox.Show(msg_r, result_r ? "提示" : "错误", MessageBoxButtons.OK, result_r ? MessageBoxIcon.Information : MessageBoxIcon.Error);
             Application.Exit();
         }
-        void ErrorMsg_btnOk_UpQN(string content, string contextId = "")
+        void upQN_error(string content, string contextId = "")
         {
             if (this.InvokeRequired)
             {
-                this.Invoke(new QNHelper.ErrorMsgEventHandler(ErrorMsg_btnOk_UpQN), new object[] { content, contextId });
+                this.Invoke(new QNHelper.ErrorMsgEventHandler(upQN_error), new object[] { content, contextId });
                 return;
             }
             this.Hide();
