@@ -19,7 +19,6 @@ namespace ELDERA.Plugin.SELDEBEX
         {
             get
             {
-                Image img = null;
                 Type type = System.Reflection.MethodBase.GetCurrentMethod().DeclaringType;
 
                 using (System.IO.Stream imgStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
@@ -28,10 +27,9 @@ string.Format("{0}.{1}", type.Namespace, "ca.bmp")))
 
                     using (Image streamImg = Image.FromStream(imgStream))
                     {
-                        img = new Bitmap(streamImg);
+                        return new Bitmap(streamImg);
                     }
                 }
-                return img;
             }
         }
 

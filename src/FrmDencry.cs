@@ -41,8 +41,7 @@ namespace ELDERA.Plugin.SELDEBEX
             }
             //==================================解密文件 start====================================
             //1.创建 解密输入文件和解密输出文件
-            Guid g = Guid.NewGuid();
-            String g_str = g.ToString();
+            String g_str = Guid.NewGuid().ToString();
             String ca_temp = "c:/ELDERA/TEMP";
             if (!Directory.Exists(ca_temp))
             {

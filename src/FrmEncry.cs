@@ -34,8 +34,7 @@ namespace ELDERA.Plugin.SELDEBEX
             String P = argJsonObject["P"].ToString();
             //==================================加密文件 start====================================
             //1.创建 加密输入文件和加密输出文件
-            Guid g = Guid.NewGuid();
-            String g_str = g.ToString();
+            String g_str = Guid.NewGuid().ToString();
             String ca_temp = "c:/ELDERA/TEMP";
             if (!Directory.Exists(ca_temp))
             {
